@@ -46,15 +46,16 @@ namespace BelsaNix
         // material here. Empty when it never had anything or the view is not available.
         internal string RememberedMaterial()
         {
-            // Returns empty when the cached view is unset or invalid.
-            if (_nview == null || !_nview.IsValid())
+            // Returns empty when the view is missing or invalid.
+            ZNetView view = View;
+            if (view == null || !view.IsValid())
             {
                 return "";
             }
 
             // Stores the item's shared name, a localization token, which is why the sign localizes
             // it.
-            return _nview.GetZDO().GetString(MaterialKey, "");
+            return view.GetZDO().GetString(MaterialKey, "");
         }
     }
 

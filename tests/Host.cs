@@ -21,7 +21,7 @@ internal sealed class Host
         ZNetScene registry = World.Start();
         Plugin = (Plugin)Chainloader.LoadPlugin(typeof(Plugin));
         registry.gameObject.SetActive(true);
-        Engine.Step(0.1f);
+        Engine.Step(1f);
         Player = Player.m_localPlayer;
     }
 
