@@ -222,6 +222,5 @@ public class FurnitureTests
 
         grid.UpdateInventory(inv, host.Player, null);
         Assert.Equal(inv.GetWidth() * inv.GetHeight(), fields.Field<List<InventoryElement>>("m_elements").Value.Count);
-
     }
 }
