@@ -46,7 +46,7 @@ public class Humanoid : MonoBehaviour
 
 public class Player : Humanoid
 {
-    public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensionMissingStation, WrongBiome, NeedCultivated, NeedDirt, NotInDungeon, NoRayHits }
+    public enum PlacementStatus { Valid, Invalid, NoBuildZone, PrivateZone, MoreSpace }
 
     public static Player m_localPlayer;
 
@@ -57,9 +57,12 @@ public class Player : Humanoid
     public Vector3 m_aimPoint;
     public int m_placeRotation;
 
+    // Read by the plug-in's patches, which Harmony hands these fields.
     private GameObject m_placementGhost;
     private GameObject m_placementMarkerInstance;
+#pragma warning disable CS0414
     private PlacementStatus m_placementStatus = PlacementStatus.Invalid;
+#pragma warning restore CS0414
 
     /// <summary>The last message shown in the middle of the screen.</summary>
     public string m_lastMessage;
@@ -114,8 +117,6 @@ public class Game : MonoBehaviour
 
     public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f) =>
         m_stats[stat] = (m_stats.TryGetValue(stat, out float v) ? v : 0f) + amount;
-
-    public float GetPlayerStat(PlayerStatType stat) => m_stats.TryGetValue(stat, out float v) ? v : 0f;
 }
 
 /// <summary>Turns the $tokens of the stand-in content into words and leaves other text as it is.</summary>

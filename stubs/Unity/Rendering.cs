@@ -44,12 +44,6 @@ namespace UnityEngine
     {
         public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
-
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            this.renderers = renderers;
-        }
     }
 
     public class LODGroup : Component
@@ -57,7 +51,6 @@ namespace UnityEngine
         [SerializeField] private LOD[] m_LODs = new LOD[0];
 
         public LOD[] GetLODs() => (LOD[])m_LODs.Clone();
-        public void SetLODs(LOD[] lods) => m_LODs = (LOD[])lods.Clone();
     }
 
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
