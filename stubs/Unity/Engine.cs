@@ -6,7 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Serialization;
 
 namespace UnityEngine
 {
@@ -269,9 +268,7 @@ namespace UnityEngine
             Type t = v.GetType();
             if (t.IsPrimitive || t.IsEnum) return v;
             // A serializable class or struct: a new value with its own fields copied.
-            object made = t.IsValueType ? v : FormatterServices.GetUninitializedObject(t);
-            if (!t.IsValueType && t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
-                made = Activator.CreateInstance(t, true);
+            object made = t.IsValueType ? v : Activator.CreateInstance(t, true);
             CopyFields(v, made, t, map);
             return made;
         }
