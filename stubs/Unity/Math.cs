@@ -163,23 +163,9 @@ namespace UnityEngine
         }
 
         // The inverse of TRS(t, q, s), for a scale with no zero component.
-        internal static Matrix4x4 InverseTRS(Vector3 t, Quaternion q, Vector3 s)
-        {
-            Quaternion inv = Quaternion.Inverse(q);
-            var m = TRS(Vector3.zero, inv, Vector3.one);
-            var rows = new[] { m.c0, m.c1, m.c2 };
-            float[] k = { 1f / s.x, 1f / s.y, 1f / s.z };
-            // Scaling row i of the inverse rotation by 1/s_i.
-            for (int c = 0; c < 3; c++)
-            {
-                Vector4 v = rows[c];
-                rows[c] = new Vector4(v.x * k[0], v.y * k[1], v.z * k[2], 0f);
-            }
-            m.c0 = rows[0]; m.c1 = rows[1]; m.c2 = rows[2];
-            Vector3 p = -m.MultiplyPoint3x4(t);
-            m.c3 = new Vector4(p.x, p.y, p.z, 1f);
-            return m;
-        }
+        internal static Matrix4x4 InverseTRS(Vector3 t, Quaternion q, Vector3 s) =>
+            TRS(Vector3.zero, Quaternion.identity, new Vector3(1f / s.x, 1f / s.y, 1f / s.z))
+            * TRS(Vector3.zero, Quaternion.Inverse(q), Vector3.one) * TRS(-t, Quaternion.identity, Vector3.one);
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
