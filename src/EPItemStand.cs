@@ -301,12 +301,12 @@ namespace BelsaNix
             if (RejectTypes != null && RejectTypes.Contains(item.m_shared.m_itemType.ToString()))
                 return false;
 
-            // A name in the unsupported list always refuses. After that, a supported-name match,
-            // or an empty supported list, accepts. Only then does the item type decide.
+            // A name in the unsupported list always refuses. After that, the item needs a
+            // supported-name match, or an empty supported list, and a supported type.
             if (IsUnsupported(item))
                 return false;
-            if (IsSupported(item))
-                return true;
+            if (!IsSupported(item))
+                return false;
             return Source.m_supportedTypes.Contains(item.m_shared.m_itemType);
         }
 

@@ -172,6 +172,8 @@ public class EP_WoodRackFill : MonoBehaviour
             _pool.Clear();
             if (_template == null || !BuildPlan(prefabName))
             {
+                // No plan stands, so the next redraw tries again instead of drawing a stale one.
+                _planVersion = -1;
                 Hide();
                 return;
             }

@@ -139,6 +139,14 @@ public class BinTests
         foreach (ItemDrop.ItemData item in inv.GetAllItems().ToArray()) inv.RemoveItem(item);
         Assert.Equal(0, Shown(rack));
         Assert.StartsWith("Woodpile Rack (Wood)\n", container.GetHoverText());
+
+        // A wood with no model to copy draws nothing, however its count changes.
+        var bark = new GameObject("ElderBark");
+        ItemDrop.ItemData data = bark.AddComponent<ItemDrop>().m_itemData;
+        (data.m_dropPrefab, data.m_shared.m_maxStackSize) = (bark, 50);
+        Assert.True(inv.AddItem(bark, 1));
+        Assert.True(inv.AddItem(bark, 100));
+        Assert.Equal((0, 0), (Shown(rack), Boxes(rack)));
     }
 
     [Fact]

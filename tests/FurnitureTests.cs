@@ -118,8 +118,15 @@ public class FurnitureTests
         ItemDrop.ItemData bow = Give(host.Player, "Bow");
         Assert.True(Use(standing).UseItem(host.Player, bow));
         Assert.Equal("Can't attach that", host.Player.m_lastMessage);
+        host.Player.m_lastMessage = null;
+
+        // The stand's empty supported-item list still leaves the type to decide.
+        ItemDrop.ItemData material = Give(host.Player, "SwordIron");
+        material.m_shared.m_itemType = ItemDrop.ItemType.Material;
+        Assert.True(Use(standing).UseItem(host.Player, material));
+        Assert.Equal("Can't attach that", host.Player.m_lastMessage);
         Assert.Null(Shown(standing));
-        Assert.Equal(6, host.Player.GetInventory().GetAllItems().Sum(i => i.m_stack));
+        Assert.Equal(7, host.Player.GetInventory().GetAllItems().Sum(i => i.m_stack));
     }
 
     [Fact]
