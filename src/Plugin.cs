@@ -45,7 +45,7 @@ public class Plugin : BaseUnityPlugin
 
         _harmony = new Harmony(PluginGuid);
         _harmony.PatchAll();
-        Log.LogInfo("Enigma's Shelf Life 0.1.3 loaded.");
+        Log.LogInfo(PluginName + " " + PluginVersion + " loaded.");
     }
 
     private void Start()
