@@ -151,13 +151,13 @@ namespace BelsaNix
             EnsurePlan();
             // Max(1, ...) keeps the divisor non-zero when the inventory has no slots or the stack
             // size is 0.
-            int muddlePer = Mathf.Max(1, _inv.GetWidth() * _inv.GetHeight() * proto.m_shared.m_maxStackSize);
+            int capacity = Mathf.Max(1, _inv.GetWidth() * _inv.GetHeight() * proto.m_shared.m_maxStackSize);
             // Rounded-up share of the plan: 5 by 2 slots with a max stack of 50 gives 500, so 7
             // items over a 300-spot plan give ceil(2100 / 500) = 5 pieces; long keeps count times
             // spot count from overflowing.
-            long wanted = ((long)count * _plan.Count + muddlePer - 1) / muddlePer;
+            long wanted = ((long)count * _plan.Count + capacity - 1) / capacity;
             // Any non-empty box shows at least one piece, and the pile never exceeds the plan.
-            int filled = (int)Math.Min((long)_plan.Count, Math.Max(1L, wanted));
+            int filled = (int)Math.Min(_plan.Count, Math.Max(1L, wanted));
             // Second early exit: the count changed, but not enough to change the number of pieces.
             if (!force && !typeChanged && filled == _lastFilled) return;
             _lastFilled = filled;
@@ -185,20 +185,19 @@ namespace BelsaNix
             float top = rim - _size * 0.35f;
             // Cells are stretched to tile the area exactly: half-width 0.6 and spacing 0.2875 give
             // 4 columns of 0.3.
-            int nx = Mathf.Max(1, Mathf.FloorToInt(2f * _hx / _spacing));
-            int nz = Mathf.Max(1, Mathf.FloorToInt(2f * _hz / _spacing));
-            float cellX = 2f * _hx / nx, cellZ = 2f * _hz / nz;
-            _nx = nx; _nz = nz; _cellX = cellX; _cellZ = cellZ;
-            _cols = new List<Col>(nx * nz);
+            _nx = Mathf.Max(1, Mathf.FloorToInt(2f * _hx / _spacing));
+            _nz = Mathf.Max(1, Mathf.FloorToInt(2f * _hz / _spacing));
+            _cellX = 2f * _hx / _nx; _cellZ = 2f * _hz / _nz;
+            _cols = new List<Col>(_nx * _nz);
             _plan = new List<Spot>();
-            for (int c = 0; c < nx; c++)
-                for (int r = 0; r < nz; r++)
+            for (int c = 0; c < _nx; c++)
+                for (int r = 0; r < _nz; r++)
                 {
                     var col = new Col
                     {
-                        X = -_hx + (c + 0.5f) * cellX,
-                        Z = -_hz + (r + 0.5f) * cellZ,
-                        Edge = c == 0 || r == 0 || c == nx - 1 || r == nz - 1
+                        X = -_hx + (c + 0.5f) * _cellX,
+                        Z = -_hz + (r + 0.5f) * _cellZ,
+                        Edge = c == 0 || r == 0 || c == _nx - 1 || r == _nz - 1
                     };
                     col.Mound = MoundHeight(col.X, col.Z);
                     float colTop = top + col.Mound;
@@ -243,17 +242,16 @@ namespace BelsaNix
         {
             if (_levels.Length != _cols.Count) _levels = new int[_cols.Count];
             else Array.Clear(_levels, 0, _levels.Length);
-            int[] lv = _levels;
             // Because the plan is level-ordered, the spots a column receives are always its lowest
             // levels, so this count is also that column's height in levels.
-            for (int i = 0; i < filled; i++) lv[_plan[i].Col]++;
+            for (int i = 0; i < filled; i++) _levels[_plan[i].Col]++;
             float floor = FillConfig.FloorY.Value;
             int maxCap = FillConfig.Layers.Value;
             bool sides = FillConfig.FillSides.Value;
-            var spots = SpotBuf; spots.Clear();
+            SpotBuf.Clear();
             for (int c = 0; c < _cols.Count; c++)
             {
-                int topLv = lv[c]; if (topLv == 0) continue;
+                int topLv = _levels[c]; if (topLv == 0) continue;
                 var col = _cols[c];
                 for (int k = topLv - 1; k >= 0; k--)
                 {
@@ -266,13 +264,13 @@ namespace BelsaNix
                     // Same seed base as the plan key but different Rnd axes, so a given column and
                     // level always land at the same spot and the pile does not reshuffle when the
                     // count changes.
-                    spots.Add(Scatter(c * 977 + k, col.X + jx, y, col.Z + jx,
-                                      _hx, _hz, _size, _spacing));
+                    SpotBuf.Add(Scatter(c * 977 + k, col.X + jx, y, col.Z + jx,
+                                        _hx, _hz, _size, _spacing));
                 }
             }
             UpdateCollision(filled);
-            UpdateHover(spots);
-            Show(spots, _size);
+            UpdateHover(SpotBuf);
+            Show(SpotBuf, _size);
         }
 
         private void UpdateHover(List<Vector3> spots)
