@@ -490,24 +490,24 @@ namespace BelsaNix
 
         internal static void Bind(BaseUnityPlugin p)
         {
-            HalfX = F(p, "Inside half width", 0.75f, "Half of the inside width (left to right) the contents may fill. Lower it if pieces poke through the walls.");
-            HalfZ = F(p, "Inside half depth", 0.75f, "Half of the inside depth (front to back).");
-            CenterX = F(p, "Inside center X", 0f, "Shifts the filled area sideways.");
-            CenterZ = F(p, "Inside center Z", 0f, "Shifts the filled area front to back.");
-            FloorY = F(p, "Floor height", 0.1f, "Height of the top of the floor above the bottom of the bin.");
-            RimY = F(p, "Rim height", 1f, "Height of the top of the walls. The pile is level with this before the mound starts.");
-            PieceScale = F(p, "Piece size", 1f, "Multiplies the size of each shown piece (1 = about a quarter of a metre).");
-            Scatter = F(p, "Scatter", 1f, "How far pieces wander from their grid spot (1 = up to half the spacing between pieces in any direction, 0 = neat grid). Rotation is always fully random.");
-            Packing = F(p, "Packing", 0.6f, "Distance between neighbouring pieces as a fraction of a piece's size. Lower packs the pile tighter (more pieces, less see-through), 1 = touching side by side.");
+            HalfX = BindFloat(p, "Inside half width", 0.75f, "Half of the inside width (left to right) the contents may fill. Lower it if pieces poke through the walls.");
+            HalfZ = BindFloat(p, "Inside half depth", 0.75f, "Half of the inside depth (front to back).");
+            CenterX = BindFloat(p, "Inside center X", 0f, "Shifts the filled area sideways.");
+            CenterZ = BindFloat(p, "Inside center Z", 0f, "Shifts the filled area front to back.");
+            FloorY = BindFloat(p, "Floor height", 0.1f, "Height of the top of the floor above the bottom of the bin.");
+            RimY = BindFloat(p, "Rim height", 1f, "Height of the top of the walls. The pile is level with this before the mound starts.");
+            PieceScale = BindFloat(p, "Piece size", 1f, "Multiplies the size of each shown piece (1 = about a quarter of a metre).");
+            Scatter = BindFloat(p, "Scatter", 1f, "How far pieces wander from their grid spot (1 = up to half the spacing between pieces in any direction, 0 = neat grid). Rotation is always fully random.");
+            Packing = BindFloat(p, "Packing", 0.6f, "Distance between neighbouring pieces as a fraction of a piece's size. Lower packs the pile tighter (more pieces, less see-through), 1 = touching side by side.");
             // Limited to 1 through 4 layers.
             Layers = p.Config.Bind("Bulk bin fill display", "Visible layers", 2,
                 new ConfigDescription("How many layers under the surface are drawn, so you cannot see gaps into the pile. 1 = surface only.",
                     new AcceptableValueRange<int>(1, 4)));
-            MoundInset = F(p, "Mound edge gap", 0f, "Distance from the walls where the mound starts to rise above the rim. Nothing rises right at the lip.");
-            MoundMax = F(p, "Mound height", 0.7f, "Height of the mound's flat top above the rim (the no-build space above the bin is 1 m).");
-            PeakSize = F(p, "Mound top size", 0.1f, "Width of the flat top of the mound. A wider top looks less like a spike but makes the sides steeper.");
-            MoundBulge = F(p, "Mound bulge", 0.9f, "Shape of the mound seen from above. 0 = straight-sided pyramid with square contours, 1 = round. In between the corner ridges bulge out like a heap.");
-            MoundCurve = F(p, "Mound curve", 0.8f, "Profile of the mound's sides. 1 = straight slope; above 1 the foot flares out gently toward the walls and the top is steeper; below 1 the sides bulge out like a dome.");
+            MoundInset = BindFloat(p, "Mound edge gap", 0f, "Distance from the walls where the mound starts to rise above the rim. Nothing rises right at the lip.");
+            MoundMax = BindFloat(p, "Mound height", 0.7f, "Height of the mound's flat top above the rim (the no-build space above the bin is 1 m).");
+            PeakSize = BindFloat(p, "Mound top size", 0.1f, "Width of the flat top of the mound. A wider top looks less like a spike but makes the sides steeper.");
+            MoundBulge = BindFloat(p, "Mound bulge", 0.9f, "Shape of the mound seen from above. 0 = straight-sided pyramid with square contours, 1 = round. In between the corner ridges bulge out like a heap.");
+            MoundCurve = BindFloat(p, "Mound curve", 0.8f, "Profile of the mound's sides. 1 = straight slope; above 1 the foot flares out gently toward the walls and the top is steeper; below 1 the sides bulge out like a dome.");
             FillSides = p.Config.Bind("Bulk bin fill display", "Fill behind the gaps", true,
                 "Show pieces behind the gaps between the wall beams so the bin does not look empty from the side.");
             // Every float setting redraws the display. The int and bool entries are hooked
@@ -532,10 +532,10 @@ namespace BelsaNix
             }
         }
 
-        private static ConfigEntry<float> F(BaseUnityPlugin p, string k, float v, string d)
+        private static ConfigEntry<float> BindFloat(BaseUnityPlugin p, string key, float value, string description)
         {
             // Every setting goes in the same section, so they all appear together.
-            return p.Config.Bind("Bulk bin fill display", k, v, d);
+            return p.Config.Bind("Bulk bin fill display", key, value, description);
         }
     }
 }
