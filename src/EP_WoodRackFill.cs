@@ -184,10 +184,10 @@ public class EP_WoodRackFill : MonoBehaviour
 
         // Item capacity of the whole inventory. The floor of 1 keeps the division below from
         // dividing by zero.
-        int fullSlots = Mathf.Max(1, _inv.GetWidth() * _inv.GetHeight() * item.m_shared.m_maxStackSize);
+        int capacity = Mathf.Max(1, _inv.GetWidth() * _inv.GetHeight() * item.m_shared.m_maxStackSize);
         // Rounds up in long so the product cannot overflow. With 40 slots planned, a capacity of
         // 8*4*50 = 1600 and 100 items stored, (4000 + 1599) / 1600 = 3 logs.
-        long needed = ((long)total * _plan.Count + fullSlots - 1) / fullSlots;
+        long needed = ((long)total * _plan.Count + capacity - 1) / capacity;
         // Shows at least one log whenever anything is stored, and never more than the plan holds.
         int filled = (int)System.Math.Min(_plan.Count, System.Math.Max(1L, needed));
         if (!force && !changed && filled == _lastFilled) return;
@@ -235,19 +235,19 @@ public class EP_WoodRackFill : MonoBehaviour
         float packing = Mathf.Max(0.05f, across * WoodFillConfig.Packing.Value);
         // Rows overlap by a tenth of the log height.
         float rowAdvance = Mathf.Max(0.05f, height * 0.9f);
-        float lowY = WoodFillConfig.FloorY.Value;
-        float change = WoodFillConfig.RimY.Value;
+        float floorY = WoodFillConfig.FloorY.Value;
+        float rimY = WoodFillConfig.RimY.Value;
 
         _plan.Clear();
         _layers.Clear();
-        int highCount = 0, ground = 0;
-        float highZ = 0f, highY = 0f;
+        int topCount = 0, groundLayers = 0;
+        float topSpacing = 0f, topY = 0f;
         var keyed = new List<KeyValuePair<float, Slot>>();
         // A layer is added only while its top stays at or under RimY. The 0.001 absorbs float
         // rounding.
-        for (int l = 0; lowY + l * rowAdvance + height <= change + 0.001f; l++)
+        for (int l = 0; floorY + l * rowAdvance + height <= rimY + 0.001f; l++)
         {
-            float y = lowY + l * rowAdvance;
+            float y = floorY + l * rowAdvance;
             // Half-width of this layer follows the rack's sloped inner sides,
             // plus EdgeAllowance.
             float half = InnerX0 + InnerSlope * (y + height * 0.5f - InnerY0) + WoodFillConfig.EdgeAllowance.Value;
@@ -256,13 +256,13 @@ public class EP_WoodRackFill : MonoBehaviour
             int number = Mathf.Max(1, Mathf.FloorToInt(2f * half / packing + 0.001f));
             // The logs spread over the full width, here 2.872 / 9 = 0.319 m apart, rather than
             // sitting at the packing distance.
-            float z = 2f * half / number;
-            AddRow(keyed, l, number, z, y + height * 0.5f);
-            _layers.Add(new LayerInfo { Count = number, Half = number * z * 0.5f, YMin = y, YMax = y + height });
-            highCount = number;
-            highZ = z;
-            highY = y + height * 0.5f;
-            ground = l + 1;
+            float spacing = 2f * half / number;
+            AddRow(keyed, l, number, spacing, y + height * 0.5f);
+            _layers.Add(new LayerInfo { Count = number, Half = number * spacing * 0.5f, YMin = y, YMax = y + height });
+            topCount = number;
+            topSpacing = spacing;
+            topY = y + height * 0.5f;
+            groundLayers = l + 1;
         }
 
         // Up to MoundRows more rows, each one log shorter, kept under the
@@ -270,16 +270,16 @@ public class EP_WoodRackFill : MonoBehaviour
         float ceiling = RackTop + NoBuildConfig.Height.Value;
         // Each mound row keeps the top layer's spacing, and the last row still has at least one
         // log.
-        for (int m = 0; m < WoodFillConfig.MoundRows.Value && highCount > 1; m++)
+        for (int m = 0; m < WoodFillConfig.MoundRows.Value && topCount > 1; m++)
         {
-            float y = highY + rowAdvance;
+            float y = topY + rowAdvance;
             if (y + height * 0.5f > ceiling + 0.001f) break;
-            highCount--;
+            topCount--;
             // Mound layer numbers continue after the ground layers, so the fill order puts them
             // last.
-            AddRow(keyed, ground + m, highCount, highZ, y);
-            _layers.Add(new LayerInfo { Count = highCount, Half = highCount * highZ * 0.5f, YMin = y - height * 0.5f, YMax = y + height * 0.5f });
-            highY = y;
+            AddRow(keyed, groundLayers + m, topCount, topSpacing, y);
+            _layers.Add(new LayerInfo { Count = topCount, Half = topCount * topSpacing * 0.5f, YMin = y - height * 0.5f, YMax = y + height * 0.5f });
+            topY = y;
         }
 
         // Fill order: layer by layer, in a random order inside each layer.
@@ -289,7 +289,7 @@ public class EP_WoodRackFill : MonoBehaviour
         return _plan.Count > 0;
     }
 
-    static void AddRow(List<KeyValuePair<float, Slot>> keyed, int layer, int n, float cx, float y)
+    static void AddRow(List<KeyValuePair<float, Slot>> keyed, int layer, int n, float spacing, float y)
     {
         for (int i = 0; i < n; i++)
         {
@@ -297,7 +297,7 @@ public class EP_WoodRackFill : MonoBehaviour
             // distinct per slot while a row has fewer than 131 logs.
             var slot = new Slot
             {
-                X = (i - (n - 1) * 0.5f) * cx,
+                X = (i - (n - 1) * 0.5f) * spacing,
                 Y = y,
                 Layer = layer,
                 Index = layer * 131 + i,
