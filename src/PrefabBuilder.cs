@@ -272,30 +272,30 @@ public static class PrefabBuilder
             var cloneOfTop = new Dictionary<Transform, Transform>();
             foreach (Transform t in part.transform)
             {
-                var t2 = t.gameObject;
-                if (!t2.activeSelf)
+                var topObject = t.gameObject;
+                if (!topObject.activeSelf)
                 {
                     continue;
                 }
 
                 // The vanilla damage-state objects are left out, so the door copy carries no
                 // second set of looks.
-                if (wear != null && (t2 == wear.m_new || t2 == wear.m_worn || t2 == wear.m_broken))
+                if (wear != null && (topObject == wear.m_new || topObject == wear.m_worn || topObject == wear.m_broken))
                 {
                     continue;
                 }
 
                 // The vanilla door's snap points are not copied, so the door adds none to the
                 // piece.
-                if (t2.CompareTag("snappoint"))
+                if (topObject.CompareTag("snappoint"))
                 {
                     continue;
                 }
 
-                var clone = UnityEngine.Object.Instantiate(t2, child.transform, false);
+                var clone = UnityEngine.Object.Instantiate(topObject, child.transform, false);
                 // Instantiate appends "(Clone)" to the name. Restoring it keeps the transform
                 // paths that the copied Animator controller and the OpenEnable lookup rely on.
-                clone.name = t2.name;
+                clone.name = topObject.name;
                 // Only direct children are walked, and each copy brings its whole subtree. This
                 // map lets deeper vanilla transforms be found on the copy.
                 cloneOfTop[t] = clone.transform;
@@ -337,10 +337,10 @@ public static class PrefabBuilder
                         // A renderer under a child that was not copied maps to null and is passed
                         // over.
                         var clone = MapInClone(r.transform, part.transform, cloneOfTop);
-                        var clone2 = clone != null ? clone.GetComponent<Renderer>() : null;
-                        if (clone2 != null)
+                        var cloneRenderer = clone != null ? clone.GetComponent<Renderer>() : null;
+                        if (cloneRenderer != null)
                         {
-                            clone2.enabled = false;
+                            cloneRenderer.enabled = false;
                         }
                     }
                 }
@@ -705,7 +705,7 @@ public static class PrefabBuilder
             return null;
         }
 
-        var vanille = part.transform;
+        var vanillaRoot = part.transform;
 
         // The canvas is nested under local transforms of the vanilla piece. The copy
         // takes their combined position, rotation and scale, so the text comes out
@@ -713,7 +713,7 @@ public static class PrefabBuilder
         var framing = Matrix4x4.identity;
         // For example, a canvas at local (0, 1, 0) under a child at (0, 0, 0.5) with scale 2 ends
         // up at (0, 2, 0.5) relative to the vanilla root.
-        for (var t = canvas.transform; t != null && t != vanille; t = t.parent)
+        for (var t = canvas.transform; t != null && t != vanillaRoot; t = t.parent)
         {
             framing = Matrix4x4.TRS(t.localPosition, t.localRotation, t.localScale) * framing;
         }
