@@ -50,7 +50,7 @@ namespace BelsaNix
             if (_mask == 0)
                 _mask = LayerMask.GetMask("piece", "piece_nonsolid");
 
-            bool own = ghost.GetComponent<EP_BulkBin>() != null;
+            bool ghostIsBin = ghost.GetComponent<EP_BulkBin>() != null;
             bool isCabinet = ghost.GetComponent<EP_Cabinet>() != null;
 
             // The shared list is refilled for each ghost check.
@@ -72,7 +72,7 @@ namespace BelsaNix
                     continue;
 
                 // One bulk bin never blocks another.
-                if (own && piece.GetComponent<EP_BulkBin>() != null)
+                if (ghostIsBin && piece.GetComponent<EP_BulkBin>() != null)
                     continue;
 
                 float limit = MaxPenetration;

@@ -25,12 +25,12 @@ internal static class NoBuildPatch
     static void Postfix(GameObject ___m_placementGhost, ref Player.PlacementStatus ___m_placementStatus)
     {
         if (EP_NoBuildVolume.Live.Count == 0 || !NoBuildConfig.Enabled.Value) return;
-        GameObject go = ___m_placementGhost;
+        GameObject ghost = ___m_placementGhost;
         // This only turns Valid into Invalid and never makes a placement valid.
-        if (go == null || !go.activeInHierarchy || ___m_placementStatus != Player.PlacementStatus.Valid) return;
+        if (ghost == null || !ghost.activeInHierarchy || ___m_placementStatus != Player.PlacementStatus.Valid) return;
 
-        Vector3 gp = go.transform.position;
-        // Only measure the ghost againts volumes that are close to it.
+        Vector3 ghostPosition = ghost.transform.position;
+        // Only measure the ghost against volumes that are close to it.
         bool measured = false;
 
         for (int i = 0; i < EP_NoBuildVolume.Live.Count; i++)
@@ -38,7 +38,7 @@ internal static class NoBuildPatch
             EP_NoBuildVolume v = EP_NoBuildVolume.Live[i];
             if (v == null) continue;
             // A 12 m cull skips distant volumes before any collider work.
-            if ((v.transform.position - gp).sqrMagnitude > 12f * 12f) continue;
+            if ((v.transform.position - ghostPosition).sqrMagnitude > 12f * 12f) continue;
 
             // The ghost's colliders are collected once per call, and only
             // when a volume is actually near.
@@ -46,14 +46,14 @@ internal static class NoBuildPatch
             {
                 // Own is static and reused to avoid allocating. The true also picks up inactive
                 // children.
-                go.GetComponentsInChildren(true, Own);
+                ghost.GetComponentsInChildren(true, Own);
                 measured = true;
             }
 
             if (!Overlaps(v)) continue;
 
             ___m_placementStatus = Player.PlacementStatus.Invalid;
-            var piece = go.GetComponent<Piece>();
+            var piece = ghost.GetComponent<Piece>();
             if (piece != null) piece.SetInvalidPlacementHeightlight(true);
             return;
         }
