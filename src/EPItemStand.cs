@@ -33,7 +33,7 @@ namespace BelsaNix
         private int _updateCount;
 
         private int _keysFor = -1;
-        private int _kItem, _kVariant, _kQuality, _kType;
+        private int _kItem, _kVariant, _kQuality, _kOrientation;
 
         private void Start()
         {
@@ -43,7 +43,7 @@ namespace BelsaNix
 
             WearNTear wnt = GetComponentInParent<WearNTear>();
             if (wnt != null)
-                wnt.m_onDestroyed = (System.Action)System.Delegate.Combine(wnt.m_onDestroyed, new System.Action(OnModelDestroyed));
+                wnt.m_onDestroyed += OnModelDestroyed;
         }
 
         private void OnModelDestroyed()
@@ -78,7 +78,7 @@ namespace BelsaNix
             _kItem = ("EP_stand_item_" + Index).GetStableHashCode();
             _kVariant = ("EP_stand_variant_" + Index).GetStableHashCode();
             _kQuality = ("EP_stand_quality_" + Index).GetStableHashCode();
-            _kType = ("EP_stand_type_" + Index).GetStableHashCode();
+            _kOrientation = ("EP_stand_type_" + Index).GetStableHashCode();
         }
 
         /// The zero hash is the empty marker everywhere, so 0 cannot spell a real item.
@@ -139,7 +139,7 @@ namespace BelsaNix
             Keys();
             ZDO zdo = View().GetZDO();
             SetVisualItem(zdo.GetInt(_kItem, 0), zdo.GetInt(_kVariant, 0),
-                zdo.GetInt(_kQuality, 1), zdo.GetInt(_kType, 0));
+                zdo.GetInt(_kQuality, 1), zdo.GetInt(_kOrientation, 0));
             _updateCount++;
         }
 
@@ -427,7 +427,7 @@ namespace BelsaNix
                     // Ownership is claimed before writing. The refresh then shows the change
                     // without waiting for the next poll.
                     View().ClaimOwnership();
-                    View().GetZDO().Set(_kType, next);
+                    View().GetZDO().Set(_kOrientation, next);
                     RefreshVisual();
                 }
                 return true;
@@ -482,7 +482,7 @@ namespace BelsaNix
             zdo.Set(_kVariant, single.m_variant);
             zdo.Set(_kQuality, single.m_quality);
             // A new item always starts at orientation 0.
-            zdo.Set(_kType, 0);
+            zdo.Set(_kOrientation, 0);
             // The full item data is kept under this stand's index.
             ItemDrop.SaveToZDO(single, zdo, Index);
 
@@ -541,10 +541,10 @@ namespace BelsaNix
                     Source.m_effects.Create(drop.position, Quaternion.identity);
             }
 
-            // Only the item and type keys are cleared. Variant, quality and the saved item data
+            // Only the item and orientation keys are cleared. Variant, quality and the saved item data
             // stay behind but are ignored while the item hash is 0.
             zdo.Set(_kItem, 0);
-            zdo.Set(_kType, 0);
+            zdo.Set(_kOrientation, 0);
             RefreshVisual();
         }
     }

@@ -136,8 +136,8 @@ public class EPModelDoors : MonoBehaviour, Hoverable, Interactable
             {
                 // Each door takes its own direction from where the user stands relative to that
                 // door.
-                Vector3 normalized = (user.transform.position - door.transform.position).normalized;
-                door.RequestState(door.OpensForward(normalized) ? 1 : -1);
+                Vector3 fromDoor = (user.transform.position - door.transform.position).normalized;
+                door.RequestState(door.OpensForward(fromDoor) ? 1 : -1);
             }
         }
         // Counted once per toggle, not once per door.
