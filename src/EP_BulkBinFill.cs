@@ -246,7 +246,7 @@ namespace BelsaNix
             // levels, so this count is also that column's height in levels.
             for (int i = 0; i < filled; i++) _levels[_plan[i].Col]++;
             float floor = FillConfig.FloorY.Value;
-            int maxCap = FillConfig.Layers.Value;
+            int visibleLayers = FillConfig.Layers.Value;
             bool sides = FillConfig.FillSides.Value;
             SpotBuf.Clear();
             for (int c = 0; c < _cols.Count; c++)
@@ -257,7 +257,7 @@ namespace BelsaNix
                 {
                     float y = _restY + k * _dy;
                     // Below the visible top layers only edge pieces that show through wall gaps stay.
-                    if (k < topLv - maxCap && !(sides && col.Edge && InGap(y, floor))) continue;
+                    if (k < topLv - visibleLayers && !(sides && col.Edge && InGap(y, floor))) continue;
                     // Odd levels shift by half a spacing so their pieces sit over the gaps of the
                     // level below.
                     float jx = k % 2 == 1 ? 0.5f * _spacing : 0f;
